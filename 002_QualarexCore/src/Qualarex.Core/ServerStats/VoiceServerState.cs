@@ -1,0 +1,8 @@
+namespace Qualarex.Core.ServerStats;
+
+public enum VoiceServerState
+{
+    NoConnection,
+    Offline,
+    Online
+}
