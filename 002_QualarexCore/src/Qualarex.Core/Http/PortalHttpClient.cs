@@ -29,20 +29,20 @@ public sealed class PortalHttpClient : IDisposable
         _http.DefaultRequestHeaders.UserAgent.ParseAdd("QualarexLauncher/1.0");
     }
 
-    public async Task<HttpResponseMessage> PostJsonAsync(string path, object body, string? csrf = null, CancellationToken ct = default)
+    public async Task<HttpResponseMessage> PostJsonAsync(string path, object body, string? csrfToken = null, CancellationToken ct = default)
     {
         var req = new HttpRequestMessage(HttpMethod.Post, BaseUrl + path)
         {
             Content = new StringContent(JsonSerializer.Serialize(body, JsonOpts), System.Text.Encoding.UTF8, "application/json"),
         };
-        if (!string.IsNullOrEmpty(csrf)) req.Headers.TryAddWithoutValidation("X-CSRF-Token", csrf);
+        if (!string.IsNullOrEmpty(csrfToken)) req.Headers.TryAddWithoutValidation("X-CSRF-Token", csrfToken);
         return await _http.SendAsync(req, ct).ConfigureAwait(false);
     }
 
-    public async Task<HttpResponseMessage> GetAsync(string path, string? csrf = null, CancellationToken ct = default)
+    public async Task<HttpResponseMessage> GetAsync(string path, string? csrfToken = null, CancellationToken ct = default)
     {
         var req = new HttpRequestMessage(HttpMethod.Get, BaseUrl + path);
-        if (!string.IsNullOrEmpty(csrf)) req.Headers.TryAddWithoutValidation("X-CSRF-Token", csrf);
+        if (!string.IsNullOrEmpty(csrfToken)) req.Headers.TryAddWithoutValidation("X-CSRF-Token", csrfToken);
         return await _http.SendAsync(req, ct).ConfigureAwait(false);
     }
 

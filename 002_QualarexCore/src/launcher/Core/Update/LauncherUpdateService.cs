@@ -32,19 +32,22 @@ public class LauncherUpdateService
     private const string ManifestUrl = "http://updates.example/update/launcher/";
     private const string LauncherExeName = "Launcher.exe";
 
-    private static readonly HttpClient _http = new()
+    internal static readonly HttpClient _http = new()
     {
         Timeout = TimeSpan.FromMinutes(10)  // Файлы могут быть большие
     };
 
-    public async Task<UpdateCheckResult> CheckAsync(CancellationToken ct = default)
+    public Task<UpdateCheckResult> CheckAsync(CancellationToken ct = default) =>
+        CheckAsync(ManifestUrl, AppDomain.CurrentDomain.BaseDirectory, ct);
+
+    internal static async Task<UpdateCheckResult> CheckAsync(string manifestUrl, string currentDir, CancellationToken ct)
     {
         var result = new UpdateCheckResult();
         LauncherUpdateDiagnostics.Write("CHECK: starting launcher update check");
 
         try
         {
-            var manifest = await FetchManifestAsync(ct);
+            var manifest = await FetchManifestAsync(manifestUrl, ct);
             if (manifest == null)
             {
                 result.CheckSucceeded = false;
@@ -67,7 +70,6 @@ public class LauncherUpdateService
             result.CheckSucceeded = true;
             result.ManifestVersion = manifest.Version;
 
-            var currentDir = AppDomain.CurrentDomain.BaseDirectory;
             foreach (var file in manifest.Files)
             {
                 ct.ThrowIfCancellationRequested();
@@ -153,13 +155,7 @@ public class LauncherUpdateService
                     Phase = "Проверка хэша"
                 });
 
-                var downloadedInfo = new FileInfo(tempPath);
-                if (downloadedInfo.Length != file.Size)
-                    throw new InvalidDataException("Размер файла " + file.Path + " не совпадает с манифестом.");
-
-                var hash = await FileIntegrityVerifier.ComputeSha256Async(tempPath);
-                if (!string.Equals(hash, file.Sha256, StringComparison.OrdinalIgnoreCase))
-                    throw new InvalidDataException("SHA-256 не совпадает для " + file.Path + ".");
+                await VerifyDownloadAsync(file, tempPath);
                 LauncherUpdateDiagnostics.Write($"DOWNLOAD VERIFIED: {file.Path}, bytes={file.Size}");
             }
 
@@ -388,7 +384,7 @@ try {
         }
     }
 
-    private static void ValidateUpdateFile(UpdateFile file)
+    internal static void ValidateUpdateFile(UpdateFile file)
     {
         if (file == null ||
             string.IsNullOrWhiteSpace(file.Path) ||
@@ -406,6 +402,17 @@ try {
         }
     }
 
+    internal static async Task VerifyDownloadAsync(UpdateFile file, string path)
+    {
+        var downloadedInfo = new FileInfo(path);
+        if (downloadedInfo.Length != file.Size)
+            throw new InvalidDataException("Размер файла " + file.Path + " не совпадает с манифестом.");
+
+        var hash = await FileIntegrityVerifier.ComputeSha256Async(path);
+        if (!string.Equals(hash, file.Sha256, StringComparison.OrdinalIgnoreCase))
+            throw new InvalidDataException("SHA-256 не совпадает для " + file.Path + ".");
+    }
+
     internal static string ToPowerShellLiteral(string value)
     {
         // PowerShell treats typographic single quotes as quote characters too.
@@ -419,10 +426,10 @@ try {
         return "'" + escaped + "'";
     }
 
-    private async Task<UpdateManifest?> FetchManifestAsync(CancellationToken ct)
+    private static async Task<UpdateManifest?> FetchManifestAsync(string manifestUrl, CancellationToken ct)
     {
         // Cache-buster timestamp — не кэшируем по старости
-        var url = ManifestUrl.TrimEnd('/') + "/?t=" + DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        var url = manifestUrl.TrimEnd('/') + "/?t=" + DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         using var response = await _http.GetAsync(url, ct);
         response.EnsureSuccessStatusCode();
         var json = await response.Content.ReadAsStringAsync(ct);
@@ -430,7 +437,7 @@ try {
         return JsonSerializer.Deserialize<UpdateManifest>(json, options);
     }
 
-    private async Task DownloadFileAsync(
+    internal static async Task DownloadFileAsync(
         string baseUrl, string relativePath, string destination,
         IProgress<UpdateProgress>? progress, int fileIndex, int totalFiles,
         CancellationToken ct)
