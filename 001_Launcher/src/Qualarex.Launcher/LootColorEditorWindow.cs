@@ -45,11 +45,11 @@ public sealed class LootColorEditorWindow : Window
         root.Children.Add(new TextBlock { Text = "Персональные цвета точек предметов на миникарте. Поиск работает на обоих языках.\nНеназначенные предметы используют стандартные цвета. Изменения вступят в силу после перезапуска игры.", TextWrapping = TextWrapping.Wrap });
         var searchRow = new Grid { ColumnDefinitions = new("*,Auto") };
         searchRow.Children.Add(_search);
-        var language = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 7, Margin = new(12, 0, 0, 0) };
-        language.Children.Add(new TextBlock { Text = "Язык:", VerticalAlignment = VerticalAlignment.Center });
-        language.Children.Add(_language);
-        Grid.SetColumn(language, 1);
-        searchRow.Children.Add(language);
+        var languagePanel = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 7, Margin = new(12, 0, 0, 0) };
+        languagePanel.Children.Add(new TextBlock { Text = "Язык:", VerticalAlignment = VerticalAlignment.Center });
+        languagePanel.Children.Add(_language);
+        Grid.SetColumn(languagePanel, 1);
+        searchRow.Children.Add(languagePanel);
         Grid.SetRow(searchRow, 1);
         root.Children.Add(searchRow);
 
