@@ -42,6 +42,7 @@ public sealed class StandInServer : IDisposable
         Reset();
         Environment.SetEnvironmentVariable("PATH", Stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         Environment.SetEnvironmentVariable("QUALAREX_STUB_LOG", DesktopLog);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Folder, "config"));
         var start = new System.Diagnostics.ProcessStartInfo("python3") { RedirectStandardOutput = true };
         foreach (var arg in new[] { Path.Combine(Stubs, "standin.py"), "--port", "0", "--data", DataPath, "--cert", CertPath, "--state", Folder })
             start.ArgumentList.Add(arg);
@@ -72,8 +73,12 @@ public sealed class StandInServer : IDisposable
             Directory.CreateDirectory(folder);
         }
         File.WriteAllText(DesktopLog, "");
+        ForgetPortalSessions();
         if (Proxy is not null) StandInProxy.Target = Proxy;
     }
+
+    /// <summary>The portal forgets every session and what it was told, as after its sessions expire.</summary>
+    public void ForgetPortalSessions() => File.Delete(Path.Combine(Folder, "portal.json"));
 
     public void Edit(Action<System.Text.Json.Nodes.JsonNode> change)
     {
