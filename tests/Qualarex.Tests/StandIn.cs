@@ -42,7 +42,7 @@ public sealed class StandInServer : IDisposable
         Reset();
         Environment.SetEnvironmentVariable("PATH", Stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         Environment.SetEnvironmentVariable("QUALAREX_STUB_LOG", DesktopLog);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Folder, "config"));
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Folder, "config")).FullName);
         var start = new System.Diagnostics.ProcessStartInfo("python3") { RedirectStandardOutput = true };
         foreach (var arg in new[] { Path.Combine(Stubs, "standin.py"), "--port", "0", "--data", DataPath, "--cert", CertPath, "--state", Folder })
             start.ArgumentList.Add(arg);
