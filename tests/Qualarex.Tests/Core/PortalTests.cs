@@ -97,7 +97,7 @@ public class PortalTests : IDisposable
         Assert.Equal("Персонаж не в игре", (await _chat.SendAsync("Mira", "hi")).Error);
         Assert.Equal("Персонаж не найден на этом аккаунте", (await _chat.ExecuteCommandAsync("Rico", "/ping")).Error);
 
-        await Task.Delay(1600);
+        await Task.Delay(2100);
         Assert.True((await _chat.ExecuteCommandAsync("Ash", "/ping")).Success);
         _server.Edit(d => d["portal"]!["min_interval_seconds"] = 60);
         _now += TimeSpan.FromSeconds(3);

@@ -50,7 +50,7 @@ public class PortalWindowTests
         await Task.Delay(2100);
         Click(ButtonWith(portal.DetailsPanel, "/save"));
         await TestApp.WaitUntil(() => portal.ChatHint.Text == "Команда выполнена.");
-        await Task.Delay(1600);
+        await Task.Delay(2100);
         Find<ComboBox>(portal.DetailsPanel, c => c.PlaceholderText == "Выберите режим...").SelectedIndex = 2;
         await TestApp.WaitUntil(() => _server.Log.Contains("/itemnotifs on"));
         await Task.Delay(2100);

@@ -114,7 +114,7 @@ public class ServerPanelTests
     }
 
     [AvaloniaFact]
-    public async Task Play_StartsTheGameThroughWine_AfterApplyingAPendingPatch()
+    public async Task Play_StartsTheGameThroughWine_AfterApplyingAPendingPatch_UnlessItIsRunning()
     {
         var root = GamePathResolver.GetGameRoot();
         var exe = Path.Combine(root, "psobb.exe");
@@ -125,6 +125,17 @@ public class ServerPanelTests
             var window = await OpenMainWindow();
             Assert.Equal("patched client", File.ReadAllText(exe));
             Assert.Equal("old client", File.ReadAllText(exe + ".bak"));
+
+            var fakeGame = Path.Combine(_server.Folder, "PsoBB");
+            File.Copy("/bin/sleep", fakeGame, overwrite: true);
+            using (var running = System.Diagnostics.Process.Start(fakeGame, "30"))
+            {
+                Click(window.PlayButton);
+                await TestApp.WaitUntil(() => window.OwnedWindows.Any(w => w.Title == "Игра уже запущена"));
+                running.Kill();
+                running.WaitForExit();
+            }
+            Assert.Equal("", File.ReadAllText(_server.DesktopLog));
 
             Click(window.PlayButton);
             await TestApp.WaitUntil(() => File.ReadAllText(_server.DesktopLog).Length > 0);
