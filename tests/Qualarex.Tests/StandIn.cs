@@ -89,7 +89,7 @@ public sealed class StandInServer : IDisposable
 
     public void Dispose()
     {
-        try { _process.Kill(); } catch (InvalidOperationException) { }
+        try { _process.Kill(); _process.WaitForExit(); } catch (InvalidOperationException) { }
         StandInProxy.Target = StandInProxy.NoServer;
         Directory.Delete(Folder, recursive: true);
     }

@@ -48,3 +48,23 @@ public class StarterTests : IDisposable
         Assert.Contains("Ожидаемый путь:\n" + Path.Combine(_game, "launcher", "Launcher.exe") + "\n", output);
     }
 }
+
+public class LauncherStartTests
+{
+    [Fact]
+    public void Launcher_WritesACrashLog_WhenItCannotStart()
+    {
+        var log = Path.Combine(Qualarex.Core.Game.GamePathResolver.GetGameRoot(), "log", "qualarex_launcher_crash.log");
+        File.Delete(log);
+        var start = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "Launcher")) { RedirectStandardError = true };
+        start.Environment.Remove("DISPLAY");
+        using var launcher = Process.Start(start)!;
+        launcher.StandardError.ReadToEnd();
+        launcher.WaitForExit();
+
+        Assert.NotEqual(0, launcher.ExitCode);
+        var crash = File.ReadAllText(log);
+        Assert.Matches(@"^=== Crash at \d{4}-\d{2}-\d{2} \d{2}:\d{2}:\d{2} ", crash);
+        Assert.Contains("at Qualarex.Launcher.Program.Main", crash);
+    }
+}

@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.LogicalTree;
+using Avalonia.VisualTree;
 using Qualarex.Core.Game;
 using Qualarex.Core.ServerStats;
 using Qualarex.Launcher;
@@ -92,10 +93,13 @@ public class ServerPanelTests
     {
         var window = await OpenMainWindow();
         PressOn(window, window.DiscordText);
+        await TestApp.WaitUntil(() => File.ReadAllText(_server.DesktopLog).Split('\n').Length > 1);
         Click(ButtonWith(window, "Сайт"));
         await TestApp.WaitUntil(() => File.ReadAllText(_server.DesktopLog).Split('\n').Length > 2);
-        Assert.Equal(["xdg-open: would open https://discord.gg/qualarex", "xdg-open: would open https://game-portal.example", ""],
-            File.ReadAllText(_server.DesktopLog).Split('\n'));
+        Click(window.DonateHeart.FindAncestorOfType<Button>()!);
+        await TestApp.WaitUntil(() => File.ReadAllText(_server.DesktopLog).Split('\n').Length > 3);
+        Assert.Equal(["xdg-open: would open https://discord.gg/qualarex", "xdg-open: would open https://game-portal.example",
+            "xdg-open: would open https://portal.example/donate", ""], File.ReadAllText(_server.DesktopLog).Split('\n'));
         window.Close();
     }
 
