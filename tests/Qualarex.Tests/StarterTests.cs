@@ -55,7 +55,7 @@ public class LauncherStartTests
     public void Launcher_WritesACrashLog_WhenItCannotStart()
     {
         var log = Path.Combine(Qualarex.Core.Game.GamePathResolver.GetGameRoot(), "log", "qualarex_launcher_crash.log");
-        File.Delete(log);
+        if (Directory.Exists(Path.GetDirectoryName(log))) File.Delete(log);
         var start = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "Launcher")) { RedirectStandardError = true };
         start.Environment.Remove("DISPLAY");
         using var launcher = Process.Start(start)!;

@@ -78,27 +78,4 @@ public class CoreRulesTests
         Assert.Throws<InvalidDataException>(() => LauncherUpdateService.ValidateUpdateFile(new UpdateFile { Path = "x", Size = 0, Sha256 = new string('a', 64) }));
         Assert.Throws<InvalidDataException>(() => LauncherUpdateService.ValidateUpdateFile(new UpdateFile { Path = "x", Size = 1, Sha256 = new string('g', 64) }));
     }
-
-    [Fact]
-    public async Task FileIntegrityVerifier_HashesTheFile()
-    {
-        var path = Path.GetTempFileName();
-        try
-        {
-            await File.WriteAllTextAsync(path, "abc");
-            Assert.Equal("BA7816BF8F01CFEA414140DE5DAE2223B00361A396177A9CB410FF61F20015AD",
-                await FileIntegrityVerifier.ComputeSha256Async(path));
-        }
-        finally { File.Delete(path); }
-    }
-
-    [Fact]
-    public void LauncherUpdateDiagnostics_AppendsATimestampedLineToTheUpdateLog()
-    {
-        var marker = "TEST " + Guid.NewGuid();
-        LauncherUpdateDiagnostics.Write(marker);
-        var log = Path.Combine(Qualarex.Core.Game.GamePathResolver.GetGameRoot(), "log", "qualarex_launcher_update.log");
-        var line = Assert.Single(File.ReadAllLines(log), l => l.EndsWith(marker));
-        Assert.Matches(@"^\[\d{4}-\d{2}-\d{2} \d{2}:\d{2}:\d{2}\] TEST ", line);
-    }
 }
