@@ -3,8 +3,8 @@
 
 It is one local HTTP proxy (HTTPS_PROXY / HTTP_PROXY point at it): CONNECT tunnels to the https hosts end in TLS here,
 with a self-signed certificate made at start (openssl; the hosts as subject alternative names; SSL_CERT_FILE points at
-it), and plain proxy requests carry the http update server. Every answer is computed from the data file (re-read on each
-request, so a tester can edit it while it runs) and from the request:
+it); plain proxy requests (http) are answered too, and the log names each request's scheme. Every answer is computed
+from the data file (re-read on each request, so a tester can edit it while it runs) and from the request:
 
   game-portal.example  /api/server.php, /api/summary.php, /api/voice_status.php   (server panel, players, voice)
   discord.com          /api/guilds/<id>/widget.json                              (Discord members online)
@@ -244,7 +244,7 @@ def manifest(data, kind):
                           "size": os.path.getsize(full)})
     return {"version": data["updates"][kind + "_version"],
             "published": datetime.now(timezone.utc).strftime("%Y-%m-%dT%H:%M:%SZ"),
-            "baseUrl": f"http://updates.example/update/{kind}/files/", "files": files}
+            "baseUrl": f"https://updates.example/update/{kind}/files/", "files": files}
 
 
 def update_file(data, kind, relative):
@@ -311,7 +311,7 @@ class Handler(http.server.BaseHTTPRequestHandler):
             status, body, headers = reply.status, reply.body, reply.headers
         except (ValueError, KeyError, TypeError) as error:
             status, body = 400, {"success": False, "error": f"Некорректный запрос: {error}"}
-        log(f"{self.command} {host}{self.path if self.path.startswith('/') else path} -> {status}")
+        log(f"{self.command} {'https' if self.tunnel_host else 'http'}://{host}{path}{'?' + url.query if url.query else ''} -> {status}")
         if isinstance(body, bytes):
             content, kind = body, "application/octet-stream"
         elif isinstance(body, str):

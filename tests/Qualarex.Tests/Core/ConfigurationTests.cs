@@ -35,6 +35,7 @@ public class ConfigurationTests : IDisposable
         ini.Load();
 
         Assert.False(ini.ShowHp);
+        Assert.True(ini.HpBar);
         Assert.True(ini.ShowResists);
         Assert.Equal(150, ini.HudScale);
         Assert.Equal(100, ini.ExpandedMapOverviewPercent);
@@ -49,7 +50,7 @@ public class ConfigurationTests : IDisposable
         var text = File.ReadAllText(IniPath);
         Assert.Contains("[HPBAR]", text);
         Assert.Contains("[RESISTS]", text);
-        Assert.DoesNotContain("HPBar=", text);
+        Assert.Contains("HPBar=True", text);
         Assert.Single(text.Split('\n'), l => l.StartsWith("ShowHP="));
     }
 

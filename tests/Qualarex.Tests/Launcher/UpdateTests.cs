@@ -78,6 +78,7 @@ public class UpdateTests : IDisposable
 
         var phases = new Phases();
         await service.UpdateAsync(check.FilesToUpdate, phases);
+        Assert.True(SpinWait.SpinUntil(() => _server.Log.Contains("GET https://updates.example/update/client/files/data/bm/new.bml -> 200"), 5000));
         Assert.Equal("second", File.ReadAllText(Path.Combine(_gameRoot, "data", "bm", "new.bml")));
         Assert.Equal(["Скачивание", "Установка"], phases.Seen.Distinct());
         Assert.False((await service.CheckAsync()).HasUpdates);
@@ -96,6 +97,7 @@ public class UpdateTests : IDisposable
         Assert.Null(await new ElrivioUpdateService().FetchChangelogAsync());
         _server.Edit(d => d["updates"]!["changelog"] = "Новое:\n• карта");
         Assert.Equal("Новое:\n• карта", await new ElrivioUpdateService().FetchChangelogAsync());
+        Assert.True(SpinWait.SpinUntil(() => _server.Log.Contains("GET https://updates.example/update/changelog.txt -> 200"), 5000));
     }
 
     [Fact]
@@ -106,6 +108,7 @@ public class UpdateTests : IDisposable
         var check = await service.CheckAsync();
         Assert.True(check.HasUpdates);
         Assert.Equal("1.0", check.ManifestVersion);
+        Assert.True(SpinWait.SpinUntil(() => _server.Log.Contains("GET https://updates.example/update/launcher/?t="), 5000));
 
         var phases = new Phases();
         await service.PrepareAndRunUpdaterAsync(check.FilesToUpdate, phases);

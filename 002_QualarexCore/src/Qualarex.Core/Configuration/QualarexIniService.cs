@@ -33,7 +33,6 @@ public class QualarexIniService
             var legacy = _ini.GetString("DROPINFO", "ShowResists");
             if (!string.IsNullOrEmpty(legacy)) _ini.SetString("RESISTS", "ShowResists", legacy);
         }
-        _ini.RemoveKey("COMMON", "HPBar");
         _ini.RemoveKey("DROPINFO", "ShowHP");
         _ini.RemoveKey("DROPINFO", "ShowResists");
         _ini.RemoveKey("PATCHPACK", "LargeAssets");

@@ -9,8 +9,8 @@ namespace Qualarex.Core.Update;
 /// </summary>
 public class ElrivioUpdateService
 {
-    private const string ManifestUrl = "http://updates.example/update/client/";
-    private const string ChangelogUrl = "http://updates.example/update/changelog.txt";
+    private const string ManifestUrl = "https://updates.example/update/client/";
+    private const string ChangelogUrl = "https://updates.example/update/changelog.txt";
 
     public Task<UpdateCheckResult> CheckAsync(CancellationToken ct = default) =>
         LauncherUpdateService.CheckAsync(ManifestUrl, GamePathResolver.GetGameRoot(), ct);

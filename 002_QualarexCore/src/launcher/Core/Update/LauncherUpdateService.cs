@@ -29,7 +29,7 @@ public class LauncherUpdateService
 {
     // URL манифеста обновлений. Бэк отдаёт /update/launcher/ с наборами файлов
     // и хэшами. Каждый файл качается отдельно по пути /files/{path}.
-    private const string ManifestUrl = "http://updates.example/update/launcher/";
+    private const string ManifestUrl = "https://updates.example/update/launcher/";
     private const string LauncherExeName = "Launcher.exe";
 
     internal static readonly HttpClient _http = new()
