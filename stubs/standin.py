@@ -9,8 +9,9 @@ from the data file (re-read on each request, so a tester can edit it while it ru
   game-portal.example  /api/server.php, /api/summary.php, /api/voice_status.php   (server panel, players, voice)
   discord.com          /api/guilds/<id>/widget.json                              (Discord members online)
   game-server.example  /api/event_weekend.php, /api/get_events.php               (events window)
-  portal.example       /api/login.php, whoami.php, logout.php, character_list.php, character_viewer.php,
-                       send_chat_message.php, command.php, bank_swap.php          (player portal)
+  portal.example       /api/login.php, whoami.php, logout.php, character_list.php, character_viewer.php
+                       (answered after the character's delay_seconds), send_chat_message.php, command.php,
+                       bank_swap.php                                              (player portal)
   updates.example      /update/launcher/, /update/client/, .../files/<path>, /update/changelog.txt
 
 Portal sessions and what the portal was told live in <state>/portal.json, so they outlive a restart of either side.
@@ -300,6 +301,7 @@ class Handler(http.server.BaseHTTPRequestHandler):
                 status, body = 200, widget_json(data, path.split("/")[3])
             elif host == "portal.example" and path.startswith("/api/"):
                 status, body, headers = portal(self, data, path, query, body_json)
+                time.sleep(body.get("character", {}).get("delay_seconds", 0))  # a slow answer, outside the portal's lock
             elif host == "updates.example" and path == "/update/changelog.txt" and data["updates"].get("changelog"):
                 status, body = 200, data["updates"]["changelog"]
             elif host == "updates.example" and path in ("/update/launcher/", "/update/client/"):

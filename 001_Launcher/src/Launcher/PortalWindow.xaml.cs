@@ -131,6 +131,7 @@ public partial class PortalWindow : Window
         try
         {
             var details = await _profile.GetCharacterAsync(sel.Slot);
+            if (_selected != sel) return;
             _selectedDetails = details;
             RebuildDetails(details);
             UpdateChatState();

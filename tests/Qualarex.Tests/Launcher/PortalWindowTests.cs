@@ -63,6 +63,14 @@ public class PortalWindowTests
         Assert.Contains("Команды доступны только когда персонаж в игре.", Texts(portal.DetailsPanel));
         Click(portal.RefreshButton);
         await TestApp.WaitUntil(() => portal.CharactersList.ItemCount == 2 && portal.CharactersList.SelectedIndex == 0);
+        _server.Edit(d => d["portal"]!["accounts"]![0]!["characters"]![1]!["delay_seconds"] = 1);
+        var asked = _server.Log.Split("slot=1").Length;
+        portal.CharactersList.SelectedIndex = 1;
+        portal.CharactersList.SelectedIndex = 0;
+        await TestApp.WaitUntil(() => _server.Log.Split("slot=1").Length > asked);
+        await Task.Delay(500);
+        Assert.Equal("Персонаж в игре — можно писать", portal.ChatHint.Text);
+        Assert.Contains("Ash", Texts(portal.DetailsPanel));
 
         Click(portal.BackButton);
         Assert.True(window.MainContent.IsVisible);

@@ -150,6 +150,7 @@ namespace Qualarex.Launcher
             try
             {
                 var det = await _profile.GetCharacterAsync(summary.Slot, forceRefresh: true);
+                if (_selected != summary) return;
                 _selectedDetails = det;
                 RebuildDetails(det);
                 UpdateChatState();
