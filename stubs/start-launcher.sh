@@ -16,7 +16,7 @@ if ! listening; then
   nohup python3 "$stubs/standin.py" --port "$port" >> "$run/standin.log" 2>&1 &
   for _ in $(seq 100); do listening && break; sleep 0.1; done
 fi
-dotnet build "$stubs/../001_Launcher/src/Launcher.csproj" -o "$game/launcher" -v quiet -nologo -clp:ErrorsOnly
+dotnet build "$stubs/../src/Qualarex.Launcher/Launcher.csproj" -o "$game/launcher" -v quiet -nologo -clp:ErrorsOnly
 [ -f "$game/psobb.exe" ] || printf 'stand-in game client\n' > "$game/psobb.exe"
 [ -f "$game/Qualarex.ini" ] || printf '[COMMON]\nFPSEnable=False\n' > "$game/Qualarex.ini"
 

@@ -1,5 +1,5 @@
 /*
- * Stand-in for Windows' user32.dll MessageBoxW, for the Windows starter (win/LauncherStub) off Windows.
+ * Stand-in for Windows' user32.dll MessageBoxW, for the Windows starter (src/LauncherStub) off Windows.
  * Built by LauncherStub.csproj with gcc as "user32.dll" beside the starter, where its DllImport finds it.
  * It prints the caption and the text (UTF-16 from CharSet.Unicode, written out as UTF-8) and returns as the
  * OK button would (IDOK).

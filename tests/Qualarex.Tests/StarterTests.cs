@@ -10,7 +10,7 @@ public class StarterTests : IDisposable
     public StarterTests()
     {
         var configuration = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/'))!);
-        var built = Path.Combine(Path.GetDirectoryName(StandInServer.Stubs)!, "001_Launcher", "src", "win", "LauncherStub", "bin", configuration, "net10.0");
+        var built = Path.Combine(Path.GetDirectoryName(StandInServer.Stubs)!, "src", "LauncherStub", "bin", configuration, "net10.0");
         foreach (var file in Directory.GetFiles(built))
             File.Copy(file, Path.Combine(_game, Path.GetFileName(file)));
     }
