@@ -150,7 +150,7 @@ public partial class EventsWindow : Window
                         var desc = ev.TryGetProperty("description", out var d) ? d.GetString() : "";
                         var start = ev.TryGetProperty("startDate", out var s) ? s.GetString() : "";
                         var end = ev.TryGetProperty("endDate", out var e) ? e.GetString() : "";
-                        var type = ev.TryGetProperty("type", out var type_prop) ? type_prop.GetString() : "";
+                        var type = ev.TryGetProperty("type", out var typeProperty) ? typeProperty.GetString() : "";
 
                         var card = new Border
                         {
@@ -213,9 +213,8 @@ public partial class EventsWindow : Window
                 LoadingText.Text = "Не удалось загрузить события. Ошибка сервера.";
             }
         }
-        catch (Exception ex)
+        catch (Exception)
         {
-            _ = ex;
             await Dispatcher.UIThread.InvokeAsync(() =>
             {
                 if (EventsListPanel.Children.Contains(LoadingText))

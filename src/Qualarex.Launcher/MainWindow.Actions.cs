@@ -78,9 +78,8 @@ namespace Qualarex.Launcher
             catch (OperationCanceledException) when (cts.IsCancellationRequested)
             {
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                _ = ex;
                 await Dispatcher.UIThread.InvokeAsync(() =>
                 {
                     if (!cts.IsCancellationRequested && OnlinePlayersPanel.IsVisible)
@@ -534,10 +533,10 @@ namespace Qualarex.Launcher
                 // If run from a subdirectory like "Launcher", adjust path
                 if (!File.Exists(gameExe))
                 {
-                    string parentDir = Path.GetFullPath(Path.Combine(baseDir, "..", "psobb.exe"));
-                    if (File.Exists(parentDir))
+                    string parentExe = Path.GetFullPath(Path.Combine(baseDir, "..", "psobb.exe"));
+                    if (File.Exists(parentExe))
                     {
-                        gameExe = parentDir;
+                        gameExe = parentExe;
                         baseDir = Path.GetDirectoryName(gameExe) ?? baseDir;
                     }
                 }
@@ -604,9 +603,8 @@ namespace Qualarex.Launcher
         {
             try
             {
-                var url = DonatePageUrl;
                 System.Diagnostics.Process.Start(
-                    new System.Diagnostics.ProcessStartInfo(url)
+                    new System.Diagnostics.ProcessStartInfo(DonatePageUrl)
                     {
                         UseShellExecute = true
                     });

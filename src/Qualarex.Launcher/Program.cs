@@ -33,7 +33,7 @@ internal class Program
             }
             catch (Exception)
             {
-                // Fallback в %TEMP%\Laconia\
+                // Fallback в %TEMP%\Qualarex\
                 try
                 {
                     var tempDir = Path.Combine(Path.GetTempPath(), "Qualarex");

@@ -90,7 +90,7 @@ public class IniFile
                 sectionUpdates.TryGetValue(key, out var newValue))
             {
                 if (!updatedInFormat.TryGetValue(currentSection, out var sectionRewrites))
-                    updatedInFormat[currentSection!] = sectionRewrites = new HashSet<string>(StringComparer.Ordinal);
+                    updatedInFormat[currentSection] = sectionRewrites = new HashSet<string>(StringComparer.Ordinal);
 
                 if (sectionRewrites.Add(key))
                     nextLines.Add($"{key}={newValue}");
@@ -110,7 +110,7 @@ public class IniFile
                     continue;
 
                 var sectionEnd = nextLines.Count;
-                var currentSectInLoop = -1;
+                var sectionStart = -1;
 
                 for (var i = 0; i < nextLines.Count; i++)
                 {
@@ -118,17 +118,17 @@ public class IniFile
                     if (!(lineTrim.StartsWith("[") && lineTrim.EndsWith("]")))
                         continue;
 
-                    if (currentSectInLoop >= 0)
+                    if (sectionStart >= 0)
                     {
                         sectionEnd = i;
                         break;
                     }
 
                     if (lineTrim[1..^1].Trim() == sectionName)
-                        currentSectInLoop = i;
+                        sectionStart = i;
                 }
 
-                if (currentSectInLoop == -1)
+                if (sectionStart == -1)
                 {
                     if (nextLines.Count > 0 && nextLines[^1].Length > 0)
                         nextLines.Add("");

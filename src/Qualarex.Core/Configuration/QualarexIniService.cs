@@ -205,10 +205,10 @@ public class QualarexIniService
     public string ExpandedMapHotkeyValue
     {
         get => ExpandedMapHotkey.TryNormalize(
-            GetString("EXPANDEDMAP", "Hotkey", "Ctrl+M"),
+            GetString("EXPANDEDMAP", "Hotkey", ExpandedMapHotkey.Default),
             out var hotkey)
             ? hotkey
-            : "Ctrl+M";
+            : ExpandedMapHotkey.Default;
         set
         {
             if (!ExpandedMapHotkey.TryNormalize(value, out var hotkey))
@@ -245,10 +245,10 @@ public class QualarexIniService
     public string ExpandedMapGamepadHotkeyValue
     {
         get => ExpandedMapGamepadHotkey.TryNormalize(
-            GetString("EXPANDEDMAP", "GamepadHotkey", "None"),
+            GetString("EXPANDEDMAP", "GamepadHotkey", ExpandedMapGamepadHotkey.Default),
             out var binding)
             ? binding
-            : "None";
+            : ExpandedMapGamepadHotkey.Default;
         set
         {
             if (!ExpandedMapGamepadHotkey.TryNormalize(value, out var binding))

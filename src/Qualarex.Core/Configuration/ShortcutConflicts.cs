@@ -6,7 +6,7 @@ public static class ShortcutConflicts
     private static bool Same(string a, string b) =>
         string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
 
-    private static bool IsDigit(string chord) =>
+    private static bool IsCtrlDigit(string chord) =>
         chord.Length == 6 &&
         chord.StartsWith("Ctrl+", StringComparison.OrdinalIgnoreCase) &&
         chord[5] is >= '0' and <= '9';
@@ -29,7 +29,7 @@ public static class ShortcutConflicts
             return "Комбинация используется для прокрутки истории чата.";
         if (Same(p, s.MapHotkey))
             return $"Комбинация занята картой ({s.MapHotkey}).";
-        if (s.AlternatePalette && IsDigit(p))
+        if (s.AlternatePalette && IsCtrlDigit(p))
             return "Ctrl+цифра используется альтернативной палитрой.";
         if (s.VoiceEnabled && MatchesPttKeyboard(s.VoicePtt, p))
             return $"Клавиша также включит голосовую передачу PTT ({s.VoicePtt}).";
@@ -51,7 +51,7 @@ public static class ShortcutConflicts
             return $"Комбинация занята историей чата ({s.ChatHotkey}).";
         if (s.ChatEnabled && (Same(p, "Ctrl+PageUp") || Same(p, "Ctrl+PageDown")))
             return "Комбинация используется для прокрутки истории чата.";
-        if (s.AlternatePalette && IsDigit(p))
+        if (s.AlternatePalette && IsCtrlDigit(p))
             return "Ctrl+цифра используется альтернативной палитрой.";
         if (s.VoiceEnabled && MatchesPttKeyboard(s.VoicePtt, p))
             return $"При нажатии сработает также PTT ({s.VoicePtt}).";
@@ -77,7 +77,7 @@ public static class ShortcutConflicts
             return "Клавиша используется фоторежимом при удержании Ctrl.";
         if (s.HudToggleEnabled && Same(chord, "Ctrl+H"))
             return "Клавиша используется скрытием HUD при удержании Ctrl.";
-        if (s.AlternatePalette && IsDigit(chord))
+        if (s.AlternatePalette && IsCtrlDigit(chord))
             return "Клавиша используется альтернативной палитрой при удержании Ctrl.";
         return null;
     }

@@ -4,7 +4,7 @@ namespace Qualarex.Core.Http;
 
 public interface ISessionStore
 {
-    PortalSession Load();
+    PortalSession? Load();
 
     void Save(PortalSession session);
 

@@ -136,7 +136,7 @@ public class LauncherUpdateService
         try
         {
             LauncherUpdateDiagnostics.Write($"PREPARE: {fileList.Count} file(s), destination={currentDir}");
-            var manifestUrl = ManifestUrl.TrimEnd('/') + "/files/";
+            var filesUrl = ManifestUrl.TrimEnd('/') + "/files/";
             for (var index = 0; index < fileList.Count; index++)
             {
                 ct.ThrowIfCancellationRequested();
@@ -144,7 +144,7 @@ public class LauncherUpdateService
                 var tempPath = Path.Combine(tempDir, file.Path.Replace('/', Path.DirectorySeparatorChar));
                 Directory.CreateDirectory(Path.GetDirectoryName(tempPath)!);
                 LauncherUpdateDiagnostics.Write($"DOWNLOAD: {index + 1}/{fileList.Count} {file.Path}");
-                await DownloadFileAsync(manifestUrl, file.Path, tempPath, progress,
+                await DownloadFileAsync(filesUrl, file.Path, tempPath, progress,
                     index + 1, fileList.Count, ct);
 
                 progress?.Report(new UpdateProgress
