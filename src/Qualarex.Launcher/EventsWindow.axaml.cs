@@ -42,7 +42,8 @@ public partial class EventsWindow : Window
             if (!response.IsSuccessStatusCode) return;
 
             var json = await response.Content.ReadAsStringAsync();
-            var root = JsonDocument.Parse(json).RootElement;
+            using var document = JsonDocument.Parse(json);
+            var root = document.RootElement;
 
             if (!root.TryGetProperty("active", out var active) || active.ValueKind != JsonValueKind.True)
                 return;
@@ -220,6 +221,11 @@ public partial class EventsWindow : Window
                 if (EventsListPanel.Children.Contains(LoadingText))
                 {
                     LoadingText.Text = "Не удалось загрузить события. Нет соединения.";
+                }
+                else
+                {
+                    LoadingText.Text = "Не удалось загрузить события. Ошибка сервера.";
+                    EventsListPanel.Children.Add(LoadingText);
                 }
             });
         }

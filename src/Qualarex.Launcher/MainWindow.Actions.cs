@@ -339,6 +339,11 @@ namespace Qualarex.Launcher
             catch (Exception ex)
             {
                 LauncherUpdateDiagnostics.Write("UI UPDATE FAILED: " + ex);
+                await Dispatcher.UIThread.InvokeAsync(() =>
+                {
+                    HideUpdatePanel();
+                    PlayButton.IsEnabled = true;
+                });
                 await ShowConfirmDialogAsync(
                     "Ошибка обновления",
                     "Не удалось подготовить обновление: " + ex.Message);
@@ -582,10 +587,10 @@ namespace Qualarex.Launcher
             }
         }
 
-        private void SettingsButton_Click(object? sender, RoutedEventArgs e)
+        private async void SettingsButton_Click(object? sender, RoutedEventArgs e)
         {
             var dialog = new SettingsWindow();
-            dialog.ShowDialog(this);
+            await dialog.ShowDialog(this);
             _ = AutoCheckUpdatesAsync();
         }
 

@@ -157,6 +157,8 @@ namespace Qualarex.Launcher
             }
             catch (Exception)
             {
+                if (_selected == summary && DetailsPanel.Children[0] is TextBlock placeholder)
+                    placeholder.Text = "Не удалось загрузить персонажа.";
             }
         }
 

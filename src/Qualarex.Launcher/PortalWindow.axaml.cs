@@ -44,10 +44,12 @@ public partial class PortalWindow : Window
 
     private async Task LoadCharactersAsync()
     {
+        LoadingText.Text = "Загрузка...";
         LoadingText.IsVisible = true;
         CharactersList.IsVisible = false;
         CharactersList.ItemsSource = null;
         _characters.Clear();
+        var failed = false;
 
         try
         {
@@ -62,10 +64,11 @@ public partial class PortalWindow : Window
         catch (Exception)
         {
             LoadingText.Text = "Не удалось загрузить персонажей.";
+            failed = true;
         }
         finally
         {
-            LoadingText.IsVisible = false;
+            LoadingText.IsVisible = failed;
             CharactersList.IsVisible = true;
         }
     }
@@ -138,7 +141,8 @@ public partial class PortalWindow : Window
         }
         catch (Exception)
         {
-            // Ignore — details panel shows placeholder
+            if (_selected == sel && DetailsPanel.Children[0] is TextBlock placeholder)
+                placeholder.Text = "Не удалось загрузить персонажа.";
         }
     }
 

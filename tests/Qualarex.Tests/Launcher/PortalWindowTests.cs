@@ -71,6 +71,10 @@ public class PortalWindowTests
         await Task.Delay(500);
         Assert.Equal("Персонаж в игре — можно писать", portal.ChatHint.Text);
         Assert.Contains("Ash", Texts(portal.DetailsPanel));
+        StandInProxy.Target = StandInProxy.NoServer;
+        portal.CharactersList.SelectedIndex = 1;
+        await TestApp.WaitUntil(() => Texts(portal.DetailsPanel).Contains("Не удалось загрузить персонажа."));
+        StandInProxy.Target = _server.Proxy;
 
         Click(portal.BackButton);
         Assert.True(window.MainContent.IsVisible);

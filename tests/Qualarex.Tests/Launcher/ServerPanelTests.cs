@@ -115,6 +115,13 @@ public class ServerPanelTests
         Assert.Contains("Охота на Рагола", texts);
         Assert.Contains("Тип: holiday | 2026-12-25 — 2027-01-08", texts);
         window.Close();
+
+        _server.Edit(d => d["events"]![1]!["type"] = 5);
+        var unreadable = new EventsWindow();
+        unreadable.Show();
+        await TestApp.WaitUntil(() => unreadable.LoadingText.Text == "Не удалось загрузить события. Ошибка сервера.");
+        Assert.Equal(unreadable.LoadingText, unreadable.EventsListPanel.Children.Last());
+        unreadable.Close();
     }
 
     [AvaloniaFact]

@@ -43,7 +43,7 @@ public class UpdateTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task ClientUpdate_IsOffered_Installed_ThenHidden_AndNothingNewHidesThePanel()
+    public async Task ClientUpdate_IsOffered_Installed_ThenHidden_AndNothingNewHidesThePanel_AndIsCheckedAgainOnceTheSettingsClose()
     {
         Publish("client", "data/map_forest.dat", new string('x', 300_000));
         var window = new MainWindow();
@@ -64,6 +64,14 @@ public class UpdateTests : IDisposable
         await TestApp.WaitUntil(() => again.ServerStatusValueText.Text == "Онлайн");
         await Task.Delay(1500);
         Assert.False(again.UpdatePanel.IsVisible);
+
+        var checks = _server.Log.Split("update/client/?").Length;
+        Click(ButtonWith(again, "Настройки"));
+        var settingsOpenUntil = DateTime.UtcNow.AddSeconds(1.5);
+        await TestApp.WaitUntil(() => DateTime.UtcNow > settingsOpenUntil);
+        Assert.Equal(checks, _server.Log.Split("update/client/?").Length);
+        again.OwnedWindows.Single().Close();
+        await TestApp.WaitUntil(() => _server.Log.Split("update/client/?").Length > checks);
         again.Close();
     }
 
@@ -134,6 +142,8 @@ public class UpdateTests : IDisposable
         await TestApp.WaitUntil(() => window.OwnedWindows.Any(w => w.Title == "Ошибка обновления"));
         var message = window.OwnedWindows.Single(w => w.Title == "Ошибка обновления").FindControl<TextBlock>("MessageText")!.Text;
         Assert.Equal("Не удалось подготовить обновление: SHA-256 не совпадает для Launcher.exe.", message);
+        Assert.False(window.UpdatePanel.IsVisible);
+        Assert.True(window.PlayButton.IsEnabled);
         window.Close();
     }
 }
