@@ -98,7 +98,8 @@ public sealed class AuthService
         catch { _store.Clear(); return false; }
 
         var who = await FetchWhoAmIAsync(ct).ConfigureAwait(false);
-        if (who is null || !who.Authenticated)
+        if (who is null) return false;
+        if (!who.Authenticated)
         {
             _store.Clear();
             return false;

@@ -53,9 +53,16 @@ public class PortalTests : IDisposable
     }
 
     [Fact]
-    public async Task Restore_ReusesTheSavedSession_AndClearsTheStoreWhenTheServerForgotIt()
+    public async Task Restore_ReusesTheSavedSession_KeepsItThroughAServerError_AndClearsTheStoreWhenTheServerForgotIt()
     {
         await LogIn();
+        var data = File.ReadAllText(_server.DataPath);
+        File.WriteAllText(_server.DataPath, "{");
+        using (var http = new PortalHttpClient(BaseUrl))
+            Assert.False(await new AuthService(http, _store).TryRestoreAsync());
+        Assert.NotNull(_store.Load());
+        File.WriteAllText(_server.DataPath, data);
+
         using (var http = new PortalHttpClient(BaseUrl))
         {
             var restored = new AuthService(http, new FileSessionStore(_storePath));
